@@ -175,7 +175,9 @@ namespace IoLEDControl
             // Adds TLS 1.2 to whatever protocols are already enabled.
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             // A null body sends a GET. Otherwise the body is POSTed as JSON.
-            using (WebClient c = new WebClient()) { c.Encoding = Encoding.UTF8; c.Headers[HttpRequestHeader.UserAgent] = "YoPCControl"; if (corpo == null) return c.DownloadString(Api + percorso); c.Headers[HttpRequestHeader.ContentType] = "application/json"; return c.UploadString(Api + percorso, corpo); }
+            // YOPCCONTROL_API, se impostata, prende il posto di Api.
+            string api = Environment.GetEnvironmentVariable("YOPCCONTROL_API") ?? Api;
+            using (WebClient c = new WebClient()) { c.Encoding = Encoding.UTF8; c.Headers[HttpRequestHeader.UserAgent] = "YoPCControl"; if (corpo == null) return c.DownloadString(api + percorso); c.Headers[HttpRequestHeader.ContentType] = "application/json"; return c.UploadString(api + percorso, corpo); }
         }
         public static void Controlla()
         {

@@ -491,9 +491,9 @@ namespace IoLEDControl {
             cancella.Click += (s2, e2) => { if (MessageBox.Show(this, "Cancello per sempre le cartelle \"DXCache_vecchia_...\"?", "Yo PC Control", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) == DialogResult.Yes) lblCache.Text = PulisciCache.CancellaVecchie(); };
             botti.Controls.Add(guarda); botti.Controls.Add(mette); botti.Controls.Add(cancella);
             s.Controls.Add(botti);
-            var s2 = Scheda(pagCache, "Risultato");
+            var ris = Scheda(pagCache, "Risultato");
             lblCache = Testo("Premi \"Guarda quanta ce n'è\" per vedere.", 13, Tema.Testo);
-            s2.Controls.Add(lblCache);
+            ris.Controls.Add(lblCache);
             return pagCache;
         }
 
