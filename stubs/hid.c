@@ -3,7 +3,8 @@
  * run HidDevice here. Only the functions HidDevice calls are written. build.sh compiles it into one
  * library and links it as libsetupapi.so, libhid.so and libkernel32.so.
  *
- * YOPC_HID_DISPOSITIVI lists the devices plugged in (aura,gk30,quadcast,gladius; all four when unset).
+ * YOPC_HID_DISPOSITIVI lists the devices plugged in (aura,gk30,quadcast,gladius; all four when unset);
+ * "aura-muta" plugs in a board that answers nothing.
  * Each device keeps the LED state its commands set and prints it to stderr when it changes. */
 #include <errno.h>
 #include <stdint.h>
@@ -80,7 +81,8 @@ static void accoda(Dispositivo *d, const uint8_t *r)
 static void ricevi(Dispositivo *d, const uint8_t *p)
 {
     uint8_t r[65] = { 0 }; int k;
-    if (d == &dispositivi[0] && p[0] == 0xEC) {
+    const char *e = getenv("YOPC_HID_DISPOSITIVI");
+    if (d == &dispositivi[0] && p[0] == 0xEC && !(e && strstr(e, "aura-muta"))) {
         r[0] = 0xEC;
         if (p[1] == 0x82) { r[1] = 0x02; memcpy(r + 2, "AULA3-STUB-0207", 15); accoda(d, r); }
         else if (p[1] == 0xB0) { r[1] = 0x30; r[4 + 0x02] = 2; r[4 + 0x1B] = 8; r[4 + 0x1D] = 1; accoda(d, r); }
