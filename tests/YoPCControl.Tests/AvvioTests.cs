@@ -72,6 +72,7 @@ namespace IoLEDControl.Tests
     public class CacheTests : IDisposable
     {
         readonly string nvidia = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NVIDIA");
+        public CacheTests() { Dispose(); }
         public void Dispose() { try { Directory.Delete(nvidia, true); } catch { } }
 
         [Fact]
