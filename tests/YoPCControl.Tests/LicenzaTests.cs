@@ -19,7 +19,7 @@ namespace IoLEDControl.Tests
         public LicenzaTests() { Cancella(); Licenza.Carica(); }
         public void Dispose() { if (server != null) server.Close(); Environment.SetEnvironmentVariable("YOPCCONTROL_API", null); Cancella(); }
 
-        static void Cancella()
+        internal static void Cancella()
         {
             File.Delete(Copia1); File.Delete(Copia2);
             using (var k = Registry.CurrentUser.OpenSubKey(@"Software\ElraRex\YoPCControl", true)) if (k != null) k.DeleteValue("s", false);

@@ -5,13 +5,17 @@ using Xunit;
 
 namespace IoLEDControl.Tests
 {
-    // The --prova and --script starts, run as the user runs them, beside the HID stand-in.
+    // The --prova, --script and --fotoconferma starts, run as the user runs them, beside the HID stand-in.
     public class ProgramTests
     {
-        static void Avvia(string argomenti)
+        internal static void Avvia(string argomenti)
         {
             var i = new ProcessStartInfo("mono", "YoPCControl.exe " + argomenti) { UseShellExecute = false, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory };
-            using (var p = Process.Start(i)) { Assert.True(p.WaitForExit(60000)); Assert.Equal(0, p.ExitCode); }
+            using (var p = Process.Start(i))
+            {
+                if (!p.WaitForExit(60000)) { p.Kill(); Assert.Fail("YoPCControl.exe " + argomenti + " did not end"); }
+                Assert.Equal(0, p.ExitCode);
+            }
         }
 
         [Fact]
@@ -33,6 +37,16 @@ namespace IoLEDControl.Tests
             Avvia("--script");
             Assert.StartsWith("# Yo PC Control: toglie ASUS Armoury Crate", File.ReadAllText(Path.Combine(Rimozione.Cartella(), "togli_asus.ps1")));
             Assert.StartsWith("# Yo PC Control: toglie Razer Synapse", File.ReadAllText(Path.Combine(Rimozione.Cartella(), "togli_razer.ps1")));
+        }
+
+        // The pictures need a display (Xvfb in CI); under Mono they show only the windows' backgrounds.
+        [Fact]
+        public void FotoconfermaFotografaLeDueRimozioni()
+        {
+            string p = Path.Combine(Ambiente.Cartella(), "P");
+            Avvia("--fotoconferma " + p);
+            Assert.True(File.Exists(p + "_asus.png"));
+            Assert.True(File.Exists(p + "_razer.png"));
         }
     }
 }
