@@ -187,9 +187,8 @@ namespace IoLEDControl
                 // Needs UseShellExecute for the runas verb. If the user declines elevation,
                 // Process.Start throws and the method returns false.
                 i.Verb = "runas"; i.UseShellExecute = true; i.WindowStyle = ProcessWindowStyle.Hidden;
-                Process p = Process.Start(i); p.WaitForExit(15000);
                 // Acceso changes only when reg.exe exits with 0.
-                if (p.ExitCode != 0) return false;
+                using (Process p = Process.Start(i)) { p.WaitForExit(15000); if (p.ExitCode != 0) return false; }
                 v.Acceso = acceso; return true;
             }
             catch { return false; }

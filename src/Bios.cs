@@ -148,7 +148,7 @@ namespace IoLEDControl
             try
             {
                 ProcessStartInfo i = new ProcessStartInfo("reg.exe", a) { Verb = "runas", UseShellExecute = true, WindowStyle = ProcessWindowStyle.Hidden };
-                Process p = Process.Start(i); p.WaitForExit(15000);
+                using (Process p = Process.Start(i)) p.WaitForExit(15000);
                 // The result comes from reading the value back, not from the reg.exe exit code, so
                 // it is true whenever the final state matches the request.
                 return Bloccato() == blocca;
