@@ -354,12 +354,13 @@ namespace IoLEDControl {
                     try { ok = off ? d.Spegni() : d.Colore(c0, l); } catch { ok = false; }
                     if (!ok) bad.Add(d.Nome);
                 }
-                BeginInvoke((Action)(() => {
+                // BeginInvoke throws once the window is closed; FormClosed has saved the settings.
+                try { BeginInvoke((Action)(() => {
                     if (bad.Count == 0) Stato(off ? "Luci spente." : "Fatto! Colore mandato a " + scelti.Count + " dispositivi.", Tema.Verde);
                     else Stato("Non risponde: " + String.Join(", ", bad), Tema.Rosso);
                     // Settings are saved after every send, even when some device failed.
                     Salva();
-                }));
+                })); } catch { }
             });
         }
 
@@ -377,7 +378,8 @@ namespace IoLEDControl {
             Stato("Leggo i componenti...", Tema.Grigio);
             System.Threading.ThreadPool.QueueUserWorkItem(delegate {
                 string testo = Componenti.Testo();
-                BeginInvoke((Action)(() => {
+                // BeginInvoke throws once the window is closed, hence the empty catch.
+                try { BeginInvoke((Action)(() => {
                     while (pagComp.Controls.Count > 2) pagComp.Controls.RemoveAt(2);
                     var icone = new Dictionary<string, string> { { "PROCESSORE", "\uE950" }, { "SCHEDA MADRE", "\uE964" }, { "SCHEDE VIDEO", "\uE7F4" },
                         { "MEMORIA RAM", "\uE950" }, { "DISCHI", "\uEDA2" }, { "SISTEMA", "\uE770" } };
@@ -407,7 +409,7 @@ namespace IoLEDControl {
                     }
                     Larghezze();
                     Stato("Componenti letti.", Tema.Verde);
-                }));
+                })); } catch { }
             });
         }
 
@@ -696,14 +698,14 @@ namespace IoLEDControl {
                 System.Threading.ThreadPool.QueueUserWorkItem(delegate {
                     Licenza.Controlla();
                     // The result is read back on the UI thread, where the timer and the controls
-                    // live.
-                    BeginInvoke((Action)(() => {
+                    // live. BeginInvoke throws once the window is closed, hence the empty catch.
+                    try { BeginInvoke((Action)(() => {
                         if (Licenza.Sbloccata || DateTime.Now > fine) {
                             attesaPag.Stop();
                             AggiornaLicenza(); AggiornaBarraLicenza();
                             if (Licenza.Sbloccata) Stato("Sbloccato! Grazie.", Tema.Verde);
                         }
-                    }));
+                    })); } catch { }
                 });
             };
             attesaPag.Start();
