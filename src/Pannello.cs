@@ -110,8 +110,8 @@ namespace IoLEDControl {
                 };
                 tick.Start();
             };
-            // Settings are written before the devices are disposed.
-            FormClosed += (s, e) => { Salva(); foreach (var d in dispositivi) d.Dispose(); };
+            // Settings are written before the devices are disposed, each once its send is done.
+            FormClosed += (s, e) => { Salva(); foreach (var d in dispositivi) lock (d) d.Dispose(); };
         }
 
         /// <summary>
@@ -307,8 +307,9 @@ namespace IoLEDControl {
 
         void Cerca() {
             // Old handles are disposed and both collections emptied before enumerating again. This
-            // way a device never appears twice, and scelte holds only current devices.
-            foreach (var d in dispositivi) d.Dispose();
+            // way a device never appears twice, and scelte holds only current devices. The lock
+            // waits for a send still running on that device (Applica).
+            foreach (var d in dispositivi) lock (d) d.Dispose();
             dispositivi.Clear(); scelte.Clear();
             while (listaDisp.Controls.Count > 2) listaDisp.Controls.RemoveAt(2);
             Stato("Cerco i dispositivi...", Tema.Grigio);
@@ -351,7 +352,7 @@ namespace IoLEDControl {
                     bool ok;
                     // An exception counts as a failed device and the loop goes on, so one device
                     // that does not answer does not stop the others.
-                    try { ok = off ? d.Spegni() : d.Colore(c0, l); } catch { ok = false; }
+                    try { lock (d) ok = off ? d.Spegni() : d.Colore(c0, l); } catch { ok = false; }
                     if (!ok) bad.Add(d.Nome);
                 }
                 // BeginInvoke throws once the window is closed; FormClosed has saved the settings.
