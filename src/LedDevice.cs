@@ -65,13 +65,13 @@ namespace IoLEDControl
         }
 
         // Prende il primo dispositivo che apre tra quelli che rispondono al criterio.
-        protected static HidDevice ApriPrimo(List<HidInfo> tutti, Predicate<HidInfo> va_bene)
+        protected static HidDevice ApriPrimo(List<HidInfo> tutti, Predicate<HidInfo> vaBene)
         {
             // A device can list several matching entries and some may fail to open, so each is
             // tried in turn.
             foreach (HidInfo d in tutti)
             {
-                if (d == null || !va_bene(d)) continue;
+                if (d == null || !vaBene(d)) continue;
                 HidDevice h = null;
                 // Open failures, thrown or null, both just move on to the next entry.
                 try { h = HidDevice.Open(d); } catch { h = null; }
@@ -130,14 +130,14 @@ namespace IoLEDControl
         void Prepara()
         {
             // Versione firmware, solo per curiosita.
-            string firmaware = null;
+            string firmware = null;
             byte[] fw = Chiedi(0x82, 0x02);
             if (fw != null && fw.Length >= 18)
             {
                 StringBuilder sb = new StringBuilder();
                 // Reads bytes 2..17, stops at the first zero and keeps only printable ASCII.
                 for (int i = 2; i <= 17; i++) { if (fw[i] == 0) break; if (fw[i] >= 32 && fw[i] < 127) sb.Append((char)fw[i]); }
-                if (sb.Length > 0) firmaware = sb.ToString();
+                if (sb.Length > 0) firmware = sb.ToString();
             }
 
             byte[] cap = Chiedi(0xB0, 0x30);
@@ -163,13 +163,13 @@ namespace IoLEDControl
             if (preseRgb > 0) parti.Add(preseRgb + (preseRgb == 1 ? " presa RGB" : " prese RGB"));
             if (parti.Count == 0) parti.Add("nessuna luce dichiarata");
             Nota = string.Join(", ", parti.ToArray());
-            if (firmaware != null) Nota += " (" + firmaware + ")";
+            if (firmware != null) Nota += " (" + firmware + ")";
             pronta = true;
         }
 
         bool Effetto(int canale, byte modo)
         {
-            return hid.Write(Pacchetto(0x35, (byte)canale, (byte)0, (byte)0, modo));
+            return hid.Write(Pacchetto(0x35, (byte)canale, 0, 0, modo));
         }
 
         bool ColoreCanale(int[] canale, byte r, byte g, byte b)
@@ -188,7 +188,7 @@ namespace IoLEDControl
             if (maschera == 0) return true;
             p[2] = (byte)(maschera >> 8);
             p[3] = (byte)(maschera & 0xFF);
-            p[4] = (byte)0x00;
+            p[4] = 0x00;
             return hid.Write(p);
         }
 
@@ -309,7 +309,7 @@ namespace IoLEDControl
             return ok;
         }
 
-        static byte[] Vuoto() { byte[] p = new byte[65]; return p; }
+        static byte[] Vuoto() { return new byte[65]; }
 
         bool Fotogramma(byte r, byte g, byte b)
         {
