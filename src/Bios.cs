@@ -143,8 +143,8 @@ namespace IoLEDControl
         public static bool ImpostaBlocco(bool blocca)
         {
             string a = blocca
-                ? "add \"HKLM\\" + SM.Replace("/","\\") + "\" /v DisableWpbtExecution /t REG_DWORD /d 1 /f"
-                : "delete \"HKLM\\" + SM.Replace("/","\\") + "\" /v DisableWpbtExecution /f";
+                ? "add \"HKLM\\" + SM + "\" /v DisableWpbtExecution /t REG_DWORD /d 1 /f"
+                : "delete \"HKLM\\" + SM + "\" /v DisableWpbtExecution /f";
             try
             {
                 ProcessStartInfo i = new ProcessStartInfo("reg.exe", a) { Verb = "runas", UseShellExecute = true, WindowStyle = ProcessWindowStyle.Hidden };
