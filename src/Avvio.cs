@@ -182,7 +182,7 @@ namespace IoLEDControl
                 if (v.NomeValore.IndexOf('"') >= 0 || v.ChiaveApproved.IndexOf('"') >= 0) return false;
                 string esa = BitConverter.ToString(blocco).Replace("-", "");
                 ProcessStartInfo i = new ProcessStartInfo("reg.exe",
-                    "add \"HKLM\\Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\StartupApproved\\" + v.ChiaveApproved
+                    "add \"HKLM\\" + APP + v.ChiaveApproved
                     + "\" /v \"" + v.NomeValore + "\" /t REG_BINARY /d " + esa + " /f");
                 // Needs UseShellExecute for the runas verb. If the user declines elevation,
                 // Process.Start throws and the method returns false.
@@ -196,7 +196,7 @@ namespace IoLEDControl
 
         static void Valuta(VoceAvvio v)
         {
-            string testo = (v.Nome + " " + v.Comando);
+            string testo = v.Nome + " " + v.Comando;
             foreach (string[] r in Regole)
                 if (testo.IndexOf(r[0], StringComparison.OrdinalIgnoreCase) >= 0)
                 {
