@@ -34,7 +34,7 @@ namespace IoLEDControl {
         public Pannello() {
             // Runs first because the pages and the side label built below read the licence state.
             Licenza.Carica();
-            Text = "Yo PC Control 1.2";
+            Text = "Yo PC Control " + Program.Versione;
             BackColor = Tema.Fondo; ForeColor = Tema.Testo; Font = Tema.F(12, false);
             ClientSize = new Size(1180, 820); MinimumSize = new Size(900, 640);
             StartPosition = FormStartPosition.CenterScreen;
@@ -46,7 +46,7 @@ namespace IoLEDControl {
             var voci_ = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = Tema.Barra, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(4, 22, 0, 0) };
             barra.Controls.Add(voci_);
             barra.Controls.Add(new LogoBasso());
-            voci_.Controls.Add(new Marchio { Versione = "1.2", BackColor = Tema.Barra });
+            voci_.Controls.Add(new Marchio { Versione = Program.Versione, BackColor = Tema.Barra });
 
             // contenuto
             contenuto = new Panel { Dock = DockStyle.Fill, BackColor = Tema.Fondo };
@@ -635,7 +635,7 @@ namespace IoLEDControl {
 
         // ================== LICENZA ==================
         Control PaginaLicenza() {
-            pagLic = NuovaPagina("Licenza", "Yo PC Control si prova gratis per " + 2 + " ore di utilizzo. Poi si sblocca con un pagamento unico.");
+            pagLic = NuovaPagina("Licenza", "Yo PC Control si prova gratis per " + Licenza.OreProva + " ore di utilizzo. Poi si sblocca con un pagamento unico.");
             return pagLic;
         }
 
@@ -654,10 +654,10 @@ namespace IoLEDControl {
             reg.Controls.Add(Testo(sb ? "Versione completa: grazie!" : (finita ? "La prova è finita" : Licenza.Stato()), 16, Tema.Testo, true, reg.BackColor));
             if (!sb) {
                 var sp = Scheda(pagLic, "Sblocca Yo PC Control");
-                var txt = Testo("Pagamento unico di 4,99 €. Vale per sempre, su un massimo di 3 PC.\nDopo il pagamento il programma si sblocca da solo in pochi secondi.",
+                var txt = Testo("Pagamento unico di " + Licenza.Prezzo + ". Vale per sempre, su un massimo di 3 PC.\nDopo il pagamento il programma si sblocca da solo in pochi secondi.",
                     13, Tema.Testo);
                 sp.Controls.Add(txt); sp.SetFlowBreak(txt, true);
-                var compra = new Pulsante("Compra (4,99 €)", Tema.Accento, 260, 54, "\uE7BF");
+                var compra = new Pulsante("Compra (" + Licenza.Prezzo + ")", Tema.Accento, 260, 54, "\uE7BF");
                 compra.Enabled = true;
                 // Starts polling, so the window unlocks after payment without a restart.
                 compra.Click += (s, e) => { Licenza.Compra(); Stato("Pagina di pagamento aperta. Appena paghi, il programma si sblocca da solo.", Tema.Ciano); AttendiPagamento(); };
