@@ -226,10 +226,8 @@ namespace IoLEDControl {
                 Tuple.Create("Bianco", Color.FromArgb(255, 255, 255)) };
             foreach (var n in nomi) {
                 var t = new Tondino(n.Item2, n.Item1);
-                var cc = n.Item2;
-                // cc is a per-swatch copy, so each lambda keeps its own colour. Picking any colour
-                // also turns the lights back on.
-                t.Click += (s, e) => { colore = cc; spento = false; Aggiorna(); ritardo.Stop(); ritardo.Start(); };
+                // Picking any colour also turns the lights back on.
+                t.Click += (s, e) => { colore = n.Item2; spento = false; Aggiorna(); ritardo.Stop(); ritardo.Start(); };
                 tondini.Add(t); colori.Controls.Add(t);
             }
             var piu = new Tondino(Color.White, "Altro") { Piu = true };
@@ -454,13 +452,12 @@ namespace IoLEDControl {
             botti.Controls.Add(ferma);
             // pulsanti per togliere del tutto quello che e' installato
             foreach (var g in new[] { Gruppo.Asus(), Gruppo.Razer() }) if (g.CeQualcosa()) {
-                var gsp = g;
                 var tolgo = new Pulsante("Togli " + (g.Nome.StartsWith("ASUS") ? "Armoury Crate" : g.Nome), Color.FromArgb(185, 45, 45), 250, 52, "\uE74D");
                 tolgo.Click += (s, e) => {
                     // Two confirmations in a row. Declining either one stops before Avvia.
-                    if (!Conferma.Chiedi(this, "Togli " + gsp.Nome, gsp.Spiega, gsp.Elenco(), "Avanti")) return;
+                    if (!Conferma.Chiedi(this, "Togli " + g.Nome, g.Spiega, g.Elenco(), "Avanti")) return;
                     if (!Conferma.Chiedi(this, "Sei sicuro?", "Windows ti chiederà il permesso di amministratore.\nSi apre una finestra blu che fa tutto da sola.\nAlla fine riavvia il PC.", null, "Sì, togli")) return;
-                    if (gsp.Avvia()) Stato("Rimozione di " + gsp.Nome + " avviata: segui la finestra blu, poi riavvia il PC.", Tema.Verde);
+                    if (g.Avvia()) Stato("Rimozione di " + g.Nome + " avviata: segui la finestra blu, poi riavvia il PC.", Tema.Verde);
                     else Stato("Rimozione non avviata.", Tema.Arancio);
                 };
                 botti.Controls.Add(tolgo);
@@ -556,20 +553,20 @@ namespace IoLEDControl {
                     // ignora stops the handler from acting on switch changes it makes itself when
                     // it puts a switch back. Without it, reverting would call Avvio.Imposta a
                     // second time.
-                    var vv = v; var rr = r; bool ignora = false;
+                    bool ignora = false;
                     r.Interr.Cambiato += (s2, e2) => {
                         if (ignora) return;
-                        bool voglio = rr.Interr.Acceso;
+                        bool voglio = r.Interr.Acceso;
                         // Turning off a NonToccare entry needs an explicit Yes; turning an entry
                         // on never asks.
-                        if (!voglio && vv.Giudizio == Giudizio.NonToccare)
-                            if (MessageBox.Show(this, vv.Nome + " è importante per Windows.\nSpegnerlo può dare problemi. Lo spengo lo stesso?", "Yo PC Control", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) {
-                                ignora = true; rr.Interr.Acceso = true; ignora = false; return;
+                        if (!voglio && v.Giudizio == Giudizio.NonToccare)
+                            if (MessageBox.Show(this, v.Nome + " è importante per Windows.\nSpegnerlo può dare problemi. Lo spengo lo stesso?", "Yo PC Control", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) {
+                                ignora = true; r.Interr.Acceso = true; ignora = false; return;
                             }
                         // On failure the switch is set back to its previous state, so it keeps
                         // matching the real setting.
-                        if (Avvio.Imposta(vv, voglio)) Stato(vv.Nome + (voglio ? ": parte di nuovo all'avvio." : ": non parte più all'avvio."), Tema.Verde);
-                        else { Stato("Non sono riuscito a cambiare " + vv.Nome + ".", Tema.Rosso); ignora = true; rr.Interr.Acceso = !voglio; ignora = false; }
+                        if (Avvio.Imposta(v, voglio)) Stato(v.Nome + (voglio ? ": parte di nuovo all'avvio." : ": non parte più all'avvio."), Tema.Verde);
+                        else { Stato("Non sono riuscito a cambiare " + v.Nome + ".", Tema.Rosso); ignora = true; r.Interr.Acceso = !voglio; ignora = false; }
                     };
                     s.Controls.Add(r); s.SetFlowBreak(r, true);
                 }
