@@ -43,10 +43,10 @@ namespace IoLEDControl {
 
             // barra a sinistra con le pagine
             var barra = new Panel { Dock = DockStyle.Left, Width = 240, BackColor = Tema.Barra };
-            var voci_ = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = Tema.Barra, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(4, 22, 0, 0) };
-            barra.Controls.Add(voci_);
+            var colonna = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = Tema.Barra, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(4, 22, 0, 0) };
+            barra.Controls.Add(colonna);
             barra.Controls.Add(new LogoBasso());
-            voci_.Controls.Add(new Marchio { Versione = Program.Versione, BackColor = Tema.Barra });
+            colonna.Controls.Add(new Marchio { Versione = Program.Versione, BackColor = Tema.Barra });
 
             // contenuto
             contenuto = new Panel { Dock = DockStyle.Fill, BackColor = Tema.Fondo };
@@ -56,17 +56,17 @@ namespace IoLEDControl {
             // Componenti, 2 Conflitti, 3 cache, 4 Avvio, 5 BIOS, 6 Licenza. Mostra, Foto and the
             // licence checks hard-code 1, 2, 4, 5 and 6, so inserting or reordering pages means
             // changing those numbers too.
-            AggiungiPagina(voci_, "Luci", "\uE82F", PaginaLuci());
-            AggiungiPagina(voci_, "Componenti", "\uE950", PaginaComponenti());
-            AggiungiPagina(voci_, "Conflitti", "\uE7BA", PaginaConflitti());
-            AggiungiPagina(voci_, "Pulisci cache", "\uE74D", PaginaCache());
-            AggiungiPagina(voci_, "Avvio", "\uE7E8", PaginaAvvio());
-            AggiungiPagina(voci_, "BIOS", "\uE950", PaginaBios());
-            AggiungiPagina(voci_, "Licenza", "\uE8D7", PaginaLicenza());
+            AggiungiPagina(colonna, "Luci", "\uE82F", PaginaLuci());
+            AggiungiPagina(colonna, "Componenti", "\uE950", PaginaComponenti());
+            AggiungiPagina(colonna, "Conflitti", "\uE7BA", PaginaConflitti());
+            AggiungiPagina(colonna, "Pulisci cache", "\uE74D", PaginaCache());
+            AggiungiPagina(colonna, "Avvio", "\uE7E8", PaginaAvvio());
+            AggiungiPagina(colonna, "BIOS", "\uE950", PaginaBios());
+            AggiungiPagina(colonna, "Licenza", "\uE8D7", PaginaLicenza());
 
             // Added after the page items so it sits below them in the left column.
             lblLicBarra = new Label { AutoSize = true, Font = Tema.F(12, true), BackColor = Tema.Barra, Margin = new Padding(26, 14, 0, 0) };
-            voci_.Controls.Add(lblLicBarra);
+            colonna.Controls.Add(lblLicBarra);
             AggiornaBarraLicenza();
 
             // Docked controls are laid out in reverse order of adding. The Fill panel added first
@@ -433,14 +433,14 @@ namespace IoLEDControl {
             // An entry counts as running when its Stato starts with "ACCESO". This count picks the
             // red or the green banner.
             int acceso = cosa.FindAll(x => x.Stato.StartsWith("ACCESO")).Count;
-            var reg = Scheda(pagConf, null, acceso > 0 ? Color.FromArgb(70, 30, 34) : Color.FromArgb(24, 60, 44));
-            ((Riquadro)reg.Parent).BordoRgb = false;
-            reg.Controls.Add(new Label { Text = acceso > 0 ? "\uE7BA" : "\uE73E", Font = Tema.Icone(22), ForeColor = acceso > 0 ? Tema.Rosso : Tema.Verde, AutoSize = true, BackColor = reg.BackColor, Margin = new Padding(0, 2, 14, 0) });
-            reg.Controls.Add(Testo(acceso > 0 ? acceso + " cose accese si litigano le luci" : (cosa.Count > 0 ? "Niente di acceso, ma c'è ancora roba installata" : "Tutto pulito!"), 16, Tema.Testo, true, reg.BackColor));
-            var botti = new FlowLayoutPanel { AutoSize = true, BackColor = Tema.Fondo, Margin = new Padding(0, 0, 0, 8) };
-            var ricampo = new Pulsante("Controlla", Tema.SchedaSu, 180, 52, "\uE72C");
-            ricampo.Click += (s, e) => AggiornaConflitti();
-            botti.Controls.Add(ricampo);
+            var fascia = Scheda(pagConf, null, acceso > 0 ? Color.FromArgb(70, 30, 34) : Color.FromArgb(24, 60, 44));
+            ((Riquadro)fascia.Parent).BordoRgb = false;
+            fascia.Controls.Add(new Label { Text = acceso > 0 ? "\uE7BA" : "\uE73E", Font = Tema.Icone(22), ForeColor = acceso > 0 ? Tema.Rosso : Tema.Verde, AutoSize = true, BackColor = fascia.BackColor, Margin = new Padding(0, 2, 14, 0) });
+            fascia.Controls.Add(Testo(acceso > 0 ? acceso + " cose accese si litigano le luci" : (cosa.Count > 0 ? "Niente di acceso, ma c'è ancora roba installata" : "Tutto pulito!"), 16, Tema.Testo, true, fascia.BackColor));
+            var bottoni = new FlowLayoutPanel { AutoSize = true, BackColor = Tema.Fondo, Margin = new Padding(0, 0, 0, 8) };
+            var controlla = new Pulsante("Controlla", Tema.SchedaSu, 180, 52, "\uE72C");
+            controlla.Click += (s, e) => AggiornaConflitti();
+            bottoni.Controls.Add(controlla);
             var ferma = new Pulsante("Chiudi i programmi accesi", Color.FromArgb(160, 100, 20), 320, 52, "\uE711");
             ferma.Click += (s, e) => {
                 if (MessageBox.Show(this, "Chiudo adesso i programmi delle luci accesi?\n(Non disinstallo niente.)", "Yo PC Control", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
@@ -449,7 +449,7 @@ namespace IoLEDControl {
                 AggiornaConflitti();
                 Stato("Chiusi " + n + " programmi. I servizi ASUS possono riaccenderli: per toglierli usa i pulsanti rossi \"Togli\".", Tema.Arancio);
             };
-            botti.Controls.Add(ferma);
+            bottoni.Controls.Add(ferma);
             // pulsanti per togliere del tutto quello che e' installato
             foreach (var g in new[] { Gruppo.Asus(), Gruppo.Razer() }) if (g.CeQualcosa()) {
                 var tolgo = new Pulsante("Togli " + (g.Nome.StartsWith("ASUS") ? "Armoury Crate" : g.Nome), Color.FromArgb(185, 45, 45), 250, 52, "\uE74D");
@@ -460,9 +460,9 @@ namespace IoLEDControl {
                     if (g.Avvia()) Stato("Rimozione di " + g.Nome + " avviata: segui la finestra blu, poi riavvia il PC.", Tema.Verde);
                     else Stato("Rimozione non avviata.", Tema.Arancio);
                 };
-                botti.Controls.Add(tolgo);
+                bottoni.Controls.Add(tolgo);
             }
-            pagConf.Controls.Add(botti);
+            pagConf.Controls.Add(bottoni);
             if (cosa.Count > 0) {
                 var s = Scheda(pagConf, "Trovati sul PC");
                 foreach (var x in cosa) {
@@ -481,7 +481,7 @@ namespace IoLEDControl {
             var s = Scheda(pagCache, null);
             var sp = Testo("Non cancella niente: sposta i file in \"DXCache_vecchia_<data>\".\nI file in uso vengono saltati, si può usare quando vuoi.", 13, Tema.Grigio);
             s.Controls.Add(sp); s.SetFlowBreak(sp, true);
-            var botti = new FlowLayoutPanel { AutoSize = true, BackColor = Tema.Scheda, Margin = new Padding(0, 6, 0, 0) };
+            var bottoni = new FlowLayoutPanel { AutoSize = true, BackColor = Tema.Scheda, Margin = new Padding(0, 6, 0, 0) };
             // Esegui(true) only reports what is there; Esegui(false) moves it aside.
             var guarda = new Pulsante("Guarda quanta ce n'è", Tema.SchedaSu, 290, 54, "\uE721"); guarda.Click += (s2, e2) => lblCache.Text = PulisciCache.Esegui(true);
             var mette = new Pulsante("Pulisci", Tema.Accento, 180, 54, "\uE74D"); mette.Click += (s2, e2) => { lblCache.Text = PulisciCache.Esegui(false); Stato("Cache messa da parte.", Tema.Verde); };
@@ -489,8 +489,8 @@ namespace IoLEDControl {
             // The deletion is permanent, so it asks first. Answering No leaves the label
             // unchanged.
             cancella.Click += (s2, e2) => { if (MessageBox.Show(this, "Cancello per sempre le cartelle \"DXCache_vecchia_...\"?", "Yo PC Control", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) == DialogResult.Yes) lblCache.Text = PulisciCache.CancellaVecchie(); };
-            botti.Controls.Add(guarda); botti.Controls.Add(mette); botti.Controls.Add(cancella);
-            s.Controls.Add(botti);
+            bottoni.Controls.Add(guarda); bottoni.Controls.Add(mette); bottoni.Controls.Add(cancella);
+            s.Controls.Add(bottoni);
             var ris = Scheda(pagCache, "Risultato");
             lblCache = Testo("Premi \"Guarda quanta ce n'è\" per vedere.", 13, Tema.Testo);
             ris.Controls.Add(lblCache);
@@ -510,14 +510,14 @@ namespace IoLEDControl {
             // Counts entries that start at boot and are judged Sicuro. The bulk button appears
             // only when there is at least one.
             int sicuri = el.FindAll(v => v.Acceso && v.Giudizio == Giudizio.Sicuro).Count;
-            var reg = Scheda(pagAvvio, null, sicuri > 0 ? Color.FromArgb(70, 52, 22) : Color.FromArgb(24, 60, 44));
-            ((Riquadro)reg.Parent).BordoRgb = false;
-            reg.Controls.Add(new Label { Text = sicuri > 0 ? "\uE7BA" : "\uE73E", Font = Tema.Icone(22), ForeColor = sicuri > 0 ? Tema.Arancio : Tema.Verde, AutoSize = true, BackColor = reg.BackColor, Margin = new Padding(0, 2, 14, 0) });
-            reg.Controls.Add(Testo(sicuri > 0 ? sicuri + " programmi inutili partono da soli" : "Avvio pulito!", 16, Tema.Testo, true, reg.BackColor));
-            var botti = new FlowLayoutPanel { AutoSize = true, BackColor = Tema.Fondo, Margin = new Padding(0, 0, 0, 8) };
-            var ricampo = new Pulsante("Controlla", Tema.SchedaSu, 180, 52, "\uE72C");
-            ricampo.Click += (s, e) => AggiornaAvvio();
-            botti.Controls.Add(ricampo);
+            var fascia = Scheda(pagAvvio, null, sicuri > 0 ? Color.FromArgb(70, 52, 22) : Color.FromArgb(24, 60, 44));
+            ((Riquadro)fascia.Parent).BordoRgb = false;
+            fascia.Controls.Add(new Label { Text = sicuri > 0 ? "\uE7BA" : "\uE73E", Font = Tema.Icone(22), ForeColor = sicuri > 0 ? Tema.Arancio : Tema.Verde, AutoSize = true, BackColor = fascia.BackColor, Margin = new Padding(0, 2, 14, 0) });
+            fascia.Controls.Add(Testo(sicuri > 0 ? sicuri + " programmi inutili partono da soli" : "Avvio pulito!", 16, Tema.Testo, true, fascia.BackColor));
+            var bottoni = new FlowLayoutPanel { AutoSize = true, BackColor = Tema.Fondo, Margin = new Padding(0, 0, 0, 8) };
+            var controlla = new Pulsante("Controlla", Tema.SchedaSu, 180, 52, "\uE72C");
+            controlla.Click += (s, e) => AggiornaAvvio();
+            bottoni.Controls.Add(controlla);
             if (sicuri > 0) {
                 var spegni = new Pulsante("Spegni tutti quelli verdi", Tema.Verde, 320, 52, "\uE73E");
                 spegni.Click += (s, e) => {
@@ -528,9 +528,9 @@ namespace IoLEDControl {
                     Stato("Spenti " + n + " programmi all'avvio. Vale dalla prossima accensione.", Tema.Verde);
                     AggiornaAvvio();
                 };
-                botti.Controls.Add(spegni);
+                bottoni.Controls.Add(spegni);
             }
-            pagAvvio.Controls.Add(botti);
+            pagAvvio.Controls.Add(bottoni);
             // spiegazione dei 4 colori
             var leg = Scheda(pagAvvio, null);
             foreach (var l in new[] { Tuple.Create(Tema.Verde, "Verde: si può spegnere"),
@@ -587,20 +587,20 @@ namespace IoLEDControl {
             while (pagBios.Controls.Count > 2) pagBios.Controls.RemoveAt(2);
             // Any check judged NonToccare turns the banner red.
             int male = el.FindAll(x => x.Esito == Giudizio.NonToccare).Count;
-            var reg = Scheda(pagBios, null, male > 0 ? Color.FromArgb(70, 30, 34) : Color.FromArgb(24, 60, 44));
-            ((Riquadro)reg.Parent).BordoRgb = false;
-            reg.Controls.Add(new Label { Text = male > 0 ? "\uE7BA" : "\uE73E", Font = Tema.Icone(22), ForeColor = male > 0 ? Tema.Rosso : Tema.Verde, AutoSize = true, BackColor = reg.BackColor, Margin = new Padding(0, 2, 14, 0) });
-            reg.Controls.Add(Testo(male > 0 ? "Attenzione: il BIOS sta ancora reinstallando" : "Il BIOS non reinstalla più niente", 16, Tema.Testo, true, reg.BackColor));
+            var fascia = Scheda(pagBios, null, male > 0 ? Color.FromArgb(70, 30, 34) : Color.FromArgb(24, 60, 44));
+            ((Riquadro)fascia.Parent).BordoRgb = false;
+            fascia.Controls.Add(new Label { Text = male > 0 ? "\uE7BA" : "\uE73E", Font = Tema.Icone(22), ForeColor = male > 0 ? Tema.Rosso : Tema.Verde, AutoSize = true, BackColor = fascia.BackColor, Margin = new Padding(0, 2, 14, 0) });
+            fascia.Controls.Add(Testo(male > 0 ? "Attenzione: il BIOS sta ancora reinstallando" : "Il BIOS non reinstalla più niente", 16, Tema.Testo, true, fascia.BackColor));
             var s = Scheda(pagBios, "Controlli");
             foreach (var c in el) {
                 // Anything other than Sicuro or Lascia is drawn red.
                 var r = new Riga("\uE91F", c.Titolo, c.Dettaglio, false) { ColoreIcona = c.Esito == Giudizio.Sicuro ? Tema.Verde : c.Esito == Giudizio.Lascia ? Tema.Arancio : Tema.Rosso };
                 s.Controls.Add(r); s.SetFlowBreak(r, true);
             }
-            var botti = new FlowLayoutPanel { AutoSize = true, BackColor = Tema.Fondo, Margin = new Padding(0, 0, 0, 8) };
-            var rifare = new Pulsante("Controlla", Tema.SchedaSu, 180, 52, "\uE72C");
-            rifare.Click += (s2, e2) => AggiornaBios();
-            botti.Controls.Add(rifare);
+            var bottoni = new FlowLayoutPanel { AutoSize = true, BackColor = Tema.Fondo, Margin = new Padding(0, 0, 0, 8) };
+            var controlla = new Pulsante("Controlla", Tema.SchedaSu, 180, 52, "\uE72C");
+            controlla.Click += (s2, e2) => AggiornaBios();
+            bottoni.Controls.Add(controlla);
             // Read once when the page is built. The button toggles to the opposite state, and the
             // page is rebuilt afterwards so its label follows the new state.
             bool bloccato = Bios.Bloccato();
@@ -616,8 +616,8 @@ namespace IoLEDControl {
                 else Stato("Non fatto (permesso negato o errore).", Tema.Arancio);
                 AggiornaBios();
             };
-            botti.Controls.Add(blocca);
-            pagBios.Controls.Add(botti);
+            bottoni.Controls.Add(blocca);
+            pagBios.Controls.Add(bottoni);
             var s3 = Scheda(pagBios, "Come funziona");
             foreach (var r in new[] {
                 "Windows ha una funzione, WPBT (Windows Platform Binary Table), che permette al BIOS di mettere un programma in Windows a ogni accensione.",
@@ -644,11 +644,11 @@ namespace IoLEDControl {
             // a running trial is blue with the text from Licenza.Stato.
             bool sb = Licenza.Sbloccata;
             bool finita = Licenza.ProvaFinita;
-            var reg = Scheda(pagLic, null, sb ? Color.FromArgb(24, 60, 44) : (finita ? Color.FromArgb(70, 30, 34) : Color.FromArgb(20, 40, 80)));
-            ((Riquadro)reg.Parent).BordoRgb = false;
-            reg.Controls.Add(new Label { Text = sb ? "\uE73E" : (finita ? "\uE72E" : "\uE823"), Font = Tema.Icone(22),
-                ForeColor = sb ? Tema.Verde : (finita ? Tema.Rosso : Tema.Ciano), AutoSize = true, BackColor = reg.BackColor, Margin = new Padding(0, 2, 14, 0) });
-            reg.Controls.Add(Testo(sb ? "Versione completa: grazie!" : (finita ? "La prova è finita" : Licenza.Stato()), 16, Tema.Testo, true, reg.BackColor));
+            var fascia = Scheda(pagLic, null, sb ? Color.FromArgb(24, 60, 44) : (finita ? Color.FromArgb(70, 30, 34) : Color.FromArgb(20, 40, 80)));
+            ((Riquadro)fascia.Parent).BordoRgb = false;
+            fascia.Controls.Add(new Label { Text = sb ? "\uE73E" : (finita ? "\uE72E" : "\uE823"), Font = Tema.Icone(22),
+                ForeColor = sb ? Tema.Verde : (finita ? Tema.Rosso : Tema.Ciano), AutoSize = true, BackColor = fascia.BackColor, Margin = new Padding(0, 2, 14, 0) });
+            fascia.Controls.Add(Testo(sb ? "Versione completa: grazie!" : (finita ? "La prova è finita" : Licenza.Stato()), 16, Tema.Testo, true, fascia.BackColor));
             if (!sb) {
                 var sp = Scheda(pagLic, "Sblocca Yo PC Control");
                 var txt = Testo("Pagamento unico di " + Licenza.Prezzo + ". Vale per sempre, su un massimo di 3 PC.\nDopo il pagamento il programma si sblocca da solo in pochi secondi.",
